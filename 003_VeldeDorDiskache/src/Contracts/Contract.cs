@@ -1,4 +1,4 @@
-using TaskEx = System.Threading.Tasks.TaskEx;
+using TaskEx = System.Threading.Tasks.Task;
 
 namespace VeldeDor.Diskache.Contracts
 {

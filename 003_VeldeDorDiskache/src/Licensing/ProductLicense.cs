@@ -11,8 +11,7 @@ using NetLicensingClient;
 using NetLicensingClient.Entities;
 
 using Newtonsoft.Json;
-using Microsoft.Runtime.CompilerServices;
-using TaskEx = System.Threading.Tasks.TaskEx;
+using TaskEx = System.Threading.Tasks.Task;
 
 namespace VeldeDor.Diskache.Licensing
 {

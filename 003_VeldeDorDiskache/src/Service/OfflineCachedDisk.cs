@@ -49,8 +49,8 @@ namespace VeldeDor.Diskache.Service
         public ulong TotalBytesWritten { get { return 0; } }
 
         public WriteThroughState WriteThrough {
-            // Flushing is reported only to mirror the WriteThrough setting in the config.
-            get { return this.Config.WriteThrough ? WriteThroughState.Flushing : WriteThroughState.Disabled; }
+            // Mirrors the WriteThrough setting in the config, as a stopped CachedDisk reports it.
+            get { return this.Config.WriteThrough ? WriteThroughState.Enabled : WriteThroughState.Disabled; }
             // Every assignment throws. Flushing gives ArgumentException, and any other value gives
             // NotSupportedException.
             set {
