@@ -48,14 +48,14 @@ namespace VeldeDor.Diskache.Service {
 
         /// <summary>
         /// While running this reads and writes the live provider. While stopped it goes to config,
-        /// which only keeps a bool, so Inherited cannot be stored there.
+        /// which only keeps a bool, so Flushing cannot be stored there.
         /// </summary>
         public WriteThroughState WriteThrough {
             get {
                 lock(this.monitor)
                     return this.IsRunning
                                ? this.provider.WriteThrough
-                               : (this.config.WriteThrough ? WriteThroughState.Immediate : WriteThroughState.Enqueued);
+                               : (this.config.WriteThrough ? WriteThroughState.Enabled : WriteThroughState.Disabled);
             }
             set {
                 lock(this.monitor) {
@@ -63,13 +63,13 @@ namespace VeldeDor.Diskache.Service {
                         this.provider.WriteThrough = value;
                     else {
                         switch(value) {
-                            case WriteThroughState.Immediate:
+                            case WriteThroughState.Enabled:
                                 this.config.WriteThrough = true;
                                 break;
-                            case WriteThroughState.Enqueued:
+                            case WriteThroughState.Disabled:
                                 this.config.WriteThrough = false;
                                 break;
-                            case WriteThroughState.Inherited: throw new InvalidOperationException();
+                            case WriteThroughState.Flushing: throw new InvalidOperationException();
                             default: throw new NotImplementedException(value.ToString());
                         }
                     }
@@ -170,8 +170,8 @@ namespace VeldeDor.Diskache.Service {
                         clusterSize: this.config.ClusterSize) {
                         DirectAccessCap = this.config.DirectAccessCap,
                         WriteThrough = this.config.WriteThrough
-                            ? WriteThroughState.Immediate
-                            : WriteThroughState.Enqueued
+                            ? WriteThroughState.Enabled
+                            : WriteThroughState.Disabled
                     };
 
                     // The debug file must already exist (FileMode.Open). It is held exclusively

@@ -62,7 +62,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 		const int cacheEntryBytes = 64;
 		int? threadID;
 		volatile Thread logWriterThread;
-		volatile WriteThroughState writeThroughMode = WriteThroughState.OFF;
+		volatile WriteThroughState writeThroughMode = WriteThroughState.Disabled;
 		long lastQuery = DateTime.UtcNow.Ticks;
 		TimeSpan responseTimeLimit = new TimeSpan(0, 0, 30);
 		/// <summary>
@@ -180,7 +180,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 
 		/// <summary>
 		/// If write-through is requested while the loaded cache still holds dirty entries, the mode
-		/// starts as FLUSHING. The background thread switches it to ON once the queue drains.
+		/// starts as Flushing. The background thread switches it to Enabled once the queue drains.
 		/// </summary>
 		void Initialize(bool forceReinit, bool writeThrough) {
 			try {
@@ -191,8 +191,8 @@ namespace VeldeDor.Diskache.VirtualDisk
 			}
 			if (writeThrough) {
 				this.writeThroughMode = this.writeBackQueue.IsEmpty
-					? WriteThroughState.ON
-					: WriteThroughState.FLUSHING;
+					? WriteThroughState.Enabled
+					: WriteThroughState.Flushing;
 				if (!this.writeBackQueue.IsEmpty)
 					this.StartWriteBack ();
 			}
@@ -200,6 +200,8 @@ namespace VeldeDor.Diskache.VirtualDisk
 
 		void InitializeCache(bool forceReinit)
 		{
+			// Created first: a failure below locks on it while entering the failed state.
+			this.cacheEntries = new Dictionary<long, CacheEntry>(this.FastClusterCount);
 			if (this.slowFile.Length % this.clusterSize != 0)
 				throw new ArgumentException ("Slow file has non-integer number of clusters", nameof (clusterSize));
 			if (this.fastFile.Length % this.clusterSize != 0)
@@ -210,7 +212,6 @@ namespace VeldeDor.Diskache.VirtualDisk
 						this.clusterSize),
 					                 nameof(clusterSize) );
 
-			this.cacheEntries = new Dictionary<long, CacheEntry>(this.FastClusterCount);
 			this.ageQueue = new IntervalHeap<CacheEntry>(FastClusterCount,
 				CacheEntryLastAccessComparer.Instance);
 			this.writeBackQueue = new IntervalHeap<CacheEntry>(FastClusterCount,
@@ -261,7 +262,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 				if (cluster % chunkSizeInLoadEntries == 0) {
 					var amountLeft = Math.Min (this.FastClusterCount - cluster, chunkSizeInLoadEntries);
 					var bytesToRead = checked(amountLeft * cacheEntryBytes);
-					StreamExtensions.ForceRead (this.fastFile, entryBuffer, startIndex: 0, bytesToRead);
+					StreamExtensions.ForceRead (this.fastFile, entryBuffer, offset: 0, bytesToRead);
 				}
 
 				var entry = ReadCacheEntry (cluster, entryBuffer, cluster % chunkSizeInLoadEntries * cacheEntryBytes);
@@ -415,8 +416,8 @@ namespace VeldeDor.Diskache.VirtualDisk
 			this.WriteCacheEntry (entry);
 			this.ageQueue.Add (ref entry.Handle, entry);
 			if (this.writeBackQueue.Count == 0
-			    && this.writeThroughMode == WriteThroughState.FLUSHING)
-				this.writeThroughMode = WriteThroughState.ON;
+			    && this.writeThroughMode == WriteThroughState.Flushing)
+				this.writeThroughMode = WriteThroughState.Enabled;
 		}
 
 		void StartWriteBack()
@@ -436,24 +437,24 @@ namespace VeldeDor.Diskache.VirtualDisk
 		public WriteThroughState WriteThrough
 		{
 			get { return this.writeThroughMode; }
-			// FLUSHING is reached only internally. Turning the mode ON with dirty data pending
-			// enters FLUSHING and starts a drain.
+			// Flushing is reached only internally. Turning the mode Enabled with dirty data pending
+			// enters Flushing and starts a drain.
 			set {
-				if (value == WriteThroughState.FLUSHING)
+				if (value == WriteThroughState.Flushing)
 					throw new ArgumentException ();
 				lock(this.cacheEntries)
 				switch (value) {
-					case WriteThroughState.ON:
-						if (this.writeThroughMode != WriteThroughState.OFF)
+					case WriteThroughState.Enabled:
+						if (this.writeThroughMode != WriteThroughState.Disabled)
 							return;
 						if (this.writeBackQueue.Count > 0) {
-							this.writeThroughMode = WriteThroughState.FLUSHING;
+							this.writeThroughMode = WriteThroughState.Flushing;
 							this.StartWriteBack ();
 						} else
-							this.writeThroughMode = WriteThroughState.ON;
+							this.writeThroughMode = WriteThroughState.Enabled;
 						return;
-					case WriteThroughState.OFF:
-						this.writeThroughMode = WriteThroughState.OFF;
+					case WriteThroughState.Disabled:
+						this.writeThroughMode = WriteThroughState.Disabled;
 						return;
 				default:
 					throw new NotImplementedException();
@@ -683,8 +684,8 @@ namespace VeldeDor.Diskache.VirtualDisk
 
 			switch (this.writeThroughMode)
 			{
-				case WriteThroughState.ON:
-				case WriteThroughState.FLUSHING:
+				case WriteThroughState.Enabled:
+				case WriteThroughState.Flushing:
 					if (cacheEntries.ContainsKey (cluster)) {
 						var entry = cacheEntries [cluster];
 						// In write-through mode a dirty cached cluster is merged and written to
@@ -716,7 +717,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 					// which leaves it dirty in the cache. The write-back thread later flushes it.
 					return WriteSlow(buffer, bufferoffset, count, offsetInCluster, cluster, isDirect);
 
-				case WriteThroughState.OFF:
+				case WriteThroughState.Disabled:
 					if (!cacheEntries.ContainsKey(cluster))
 						return WriteSlow(buffer, bufferoffset, count, offsetInCluster, cluster, isDirect);
 					else

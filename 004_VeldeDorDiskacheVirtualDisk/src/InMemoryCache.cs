@@ -1,4 +1,3 @@
-using VeldeDor.Diskache.Common.Experimental;
 
 namespace VeldeDor.Diskache.VirtualDisk
 {
