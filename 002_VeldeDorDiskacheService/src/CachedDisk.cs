@@ -6,7 +6,6 @@ using System.ServiceModel;
 using System.Threading;
 using VeldeDor.Diskache.VirtualDisk;
 using LTR.IO.ImDisk;
-using LTR.IO.ImDisk.DLL;
 using LTR.IO.ImDisk.Devio.Server.Providers;
 using LTR.IO.ImDisk.Devio.Server.Services;
 using log4net;

@@ -1,7 +1,6 @@
 namespace VeldeDor.Diskache.Service
 {
     using System.ServiceModel.Channels;
-    using Common;
     using log4net;
     using VirtualDisk;
 
