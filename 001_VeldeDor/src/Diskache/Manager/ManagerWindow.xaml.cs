@@ -27,11 +27,9 @@ namespace VeldeDor.Diskache.Manager
 	using VeldeDor.Diskache.Service;
 
 	using MahApps.Metro.Controls;
-	using MahApps.Metro.Controls.Dialogs;
 	using Microsoft.ApplicationInsights;
 	using Microsoft.ApplicationInsights.DataContracts;
 
-	using Microsoft.Runtime.CompilerServices;
 
 	using NetLicensingClient.Entities;
 
