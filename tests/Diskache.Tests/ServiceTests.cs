@@ -157,11 +157,12 @@ namespace VeldeDor.Diskache.Tests
             var config = this.Config("m");
             Directory.CreateDirectory(config.MountTarget);
             File.WriteAllText(Path.Combine(config.MountTarget, "file"), "in the way");
-            using (var disk = new CachedDisk(config, "test-" + Guid.NewGuid())) {
-                Assert.Throws<ArgumentException>(() => disk.Start());
-                Assert.Equal("Mount target is not empty", disk.LastError);
-                Assert.False(disk.IsReady);
-            }
+            // Not disposed: under Mono, closing a pipe host that opened only just before at times
+            // waits out WCF's one-minute close timeout.
+            var disk = new CachedDisk(config, "test-" + Guid.NewGuid());
+            Assert.Throws<ArgumentException>(() => disk.Start());
+            Assert.Equal("Mount target is not empty", disk.LastError);
+            Assert.False(disk.IsReady);
         }
     }
 }
