@@ -695,14 +695,14 @@ namespace VeldeDor.Diskache.VirtualDisk
 							this.ExtractDirtyCacheEntry (entry, this.clusterBuffer);
 							System.Array.Copy (buffer, bufferoffset, this.clusterBuffer, offsetInCluster, count);
 							if (!isDirect)
-								entry.LastAccess = DateTime.Now;
+								entry.LastAccess = DateTime.UtcNow;
 							this.WriteBack (entry, this.clusterBuffer);
 						} else {
 							ReadCluster (this.fastFile, entry.CacheCluster, this.clusterBuffer);
 							entry = entry.Clone ();
 							System.Array.Copy (buffer, bufferoffset, this.clusterBuffer, offsetInCluster, count);
 							if (!isDirect)
-								entry.LastAccess = DateTime.Now;
+								entry.LastAccess = DateTime.UtcNow;
 							this.ageQueue.Replace (entry.Handle, entry);
 							this.cacheEntries [cluster] = entry;
 
