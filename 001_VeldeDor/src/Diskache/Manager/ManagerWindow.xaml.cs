@@ -30,7 +30,6 @@ namespace VeldeDor.Diskache.Manager
 	using Microsoft.ApplicationInsights;
 	using Microsoft.ApplicationInsights.DataContracts;
 
-
 	using NetLicensingClient.Entities;
 
 	using Newtonsoft.Json;
