@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -36,6 +37,21 @@ namespace VeldeDor.Diskache.Tests
         static ICollection<CachedDisk> Drives(DriveService service) =>
             ((ConcurrentDictionary<Guid, CachedDisk>)typeof(DriveService)
                 .GetField("drives", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Values;
+
+        /// <summary>
+        /// Reads a file through another process, since a prepared drive holds its files
+        /// exclusively.
+        /// </summary>
+        static byte[] ReadHeld(string path)
+        {
+            var start = new ProcessStartInfo("cat", "\"" + path + "\"") { RedirectStandardOutput = true, UseShellExecute = false };
+            using (var cat = Process.Start(start))
+            using (var content = new MemoryStream()) {
+                cat.StandardOutput.BaseStream.CopyTo(content);
+                cat.WaitForExit();
+                return content.ToArray();
+            }
+        }
 
         [Fact]
         public void UnknownArgumentIsRefused()
@@ -75,6 +91,7 @@ namespace VeldeDor.Diskache.Tests
                 Assert.True(drive.IsReady);
                 Assert.False(drive.IsRunning);
                 Assert.Throws<IOException>(() => File.ReadAllBytes(config.CacheFile));
+                Assert.Equal(-8, BitConverter.ToInt64(ReadHeld(config.CacheFile), 8 * 64 + 1));
             } finally {
                 service.Stop();
                 File.Delete(good);
