@@ -218,6 +218,7 @@ namespace VeldeDor.Diskache.Service {
         }
 
         void FastProviderOnError(object sender, ThreadExceptionEventArgs exceptionArgs) {
+            this.lastError = exceptionArgs.Exception.Message;
         }
 
         /// <summary>

@@ -258,6 +258,7 @@ namespace VeldeDor.Diskache.Service {
                     this.drives[driveId] = drive;
                     throw new InvalidOperationException();
                 }
+                drive.Dispose();
             }
         }
 

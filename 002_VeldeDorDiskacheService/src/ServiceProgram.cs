@@ -95,7 +95,13 @@ namespace VeldeDor.Diskache.Service
                 Console.Error.WriteLine("{0}", ex);
             }
             // Waits at most thirty seconds. The final status is printed if it differs.
-            service.WaitForStatus(ServiceControllerStatus.Running, timeout);
+            try
+            {
+                service.WaitForStatus(ServiceControllerStatus.Running, timeout);
+            }
+            catch (System.ServiceProcess.TimeoutException)
+            {
+            }
             if (service.Status == ServiceControllerStatus.Running)
                 Console.WriteLine("OK");
             else
@@ -125,7 +131,13 @@ namespace VeldeDor.Diskache.Service
                 Console.Error.WriteLine("FAIL");
                 Console.Error.WriteLine("{0}", ex);
             }
-            service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+            try
+            {
+                service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+            }
+            catch (System.ServiceProcess.TimeoutException)
+            {
+            }
             if (service.Status == ServiceControllerStatus.Stopped)
                 Console.WriteLine("OK");
             else
