@@ -379,8 +379,12 @@ namespace VeldeDor.Diskache.VirtualDisk
 						this.WriteBack ();
 						this.FastClusterCountInvariant ();
 					} catch (Exception e) {
+						// Cleared first, so that entering the failed state does not join this thread.
+						this.writeBackThread = null;
 						this.SetFailedState (e);
-						throw;
+						if (OnWriteError != null)
+							OnWriteError(this, new System.Threading.ThreadExceptionEventArgs(e));
+						break;
 					}
 				}
 			}
@@ -714,8 +718,11 @@ namespace VeldeDor.Diskache.VirtualDisk
 						return count;
 					}
 					// In write-through mode an uncached cluster still goes through WriteSlow,
-					// which leaves it dirty in the cache. The write-back thread later flushes it.
-					return WriteSlow(buffer, bufferoffset, count, offsetInCluster, cluster, isDirect);
+					// which leaves it dirty in the cache, and is then written back at once.
+					var written = WriteSlow(buffer, bufferoffset, count, offsetInCluster, cluster, isDirect);
+					if (written != 0)
+						this.WriteBack (this.ExtractDirtyCacheEntry (cacheEntries [cluster], this.clusterBuffer), this.clusterBuffer);
+					return written;
 
 				case WriteThroughState.Disabled:
 					if (!cacheEntries.ContainsKey(cluster))
@@ -1066,7 +1073,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 		#region statistics (public properties) uix area
 
 		public UInt64 DirtyBytes {
-			get { lock(cacheEntries) return checked((ulong)(this.writeBackQueue.Count * this.clusterSize)); }
+			get { lock(cacheEntries) return checked((ulong)this.writeBackQueue.Count * (ulong)this.clusterSize); }
 		}
 
 		public int ClusterSize

@@ -105,8 +105,23 @@ namespace VeldeDor.Diskache.Tests
                 disk.Write(second, 0, second.Length, 2 * Cluster + 20);
                 Assert.Equal(0UL, disk.DirtyBytes);
                 Assert.Equal(1, disk.WriteMissCount);
+
+                disk.Write(second, 0, second.Length, 5 * Cluster);
+                Assert.Equal(0UL, disk.DirtyBytes);
             }
-            Assert.Equal(this.Expected((2 * Cluster + 10, first), (2 * Cluster + 20, second)), File.ReadAllBytes(this.image));
+            Assert.Equal(this.Expected((2 * Cluster + 10, first), (2 * Cluster + 20, second), (5 * Cluster, second)), File.ReadAllBytes(this.image));
+
+            // An image that refuses writes fails the write-back thread: the disk stops and reports it.
+            var image = new FileStream(this.image, FileMode.Open, FileAccess.Read);
+            using (var disk = new CachedDiskDevioProvider(image, new FileStream(this.cache, FileMode.Open), sectorSize: 512, clusterSize: Cluster)) {
+                Exception error = null;
+                disk.OnWriteError += (sender, e) => error = e.Exception;
+                disk.Write(first, 0, first.Length, 0);
+                disk.WriteThrough = WriteThroughState.Enabled;
+                WaitFor(() => error != null);
+                Assert.IsType<NotSupportedException>(error);
+                Assert.Equal(0, disk.Read(new byte[10], 0, 10, 0));
+            }
         }
 
         [Fact]
@@ -163,6 +178,21 @@ namespace VeldeDor.Diskache.Tests
                 Assert.Equal(0, disk.ReadMissCount);
             }
             Assert.Equal(this.original, File.ReadAllBytes(this.image));
+
+            // A header of 4096 dirty 512K clusters: 2 GiB to write back.
+            var bigImage = this.folder.File("big.image", 8194L << 19);
+            var bigCache = this.folder.File("big.cache", 4097L << 19);
+            using (var header = new BinaryWriter(File.OpenWrite(bigCache))) {
+                header.Write(false);
+                header.Write(long.MinValue);
+                for (long cluster = 1; cluster <= 4097; cluster++) {
+                    header.Seek((int)cluster * 64, SeekOrigin.Begin);
+                    header.Write(cluster < 4097);
+                    header.Write(cluster < 4097 ? cluster : -cluster);
+                }
+            }
+            using (var disk = new CachedDiskDevioProvider(bigImage, bigCache))
+                Assert.Equal(1UL << 31, disk.DirtyBytes);
 
             using (var cacheFile = new FileStream(this.cache, FileMode.Open))
                 cacheFile.SetLength(6 * Cluster);
