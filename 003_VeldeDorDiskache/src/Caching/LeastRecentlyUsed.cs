@@ -32,7 +32,7 @@ namespace VeldeDor.Diskache.Caching
             if(checked(offset+count)>blockSize)
                 throw new ArgumentException();
             // Range check against the total length of the cached space.
-            if(checked(cluster*offset+count)>length)
+            if(checked(cluster*blockSize+offset+count)>length)
                 throw new ArgumentException();
 
             return -1;
