@@ -391,6 +391,12 @@ namespace VeldeDor.Diskache.Manager
 			}
 
 			await this.EnsureImDiskInstalled();
+			// Without ImDisk no disk can be served: declining it shuts the application down.
+			if(this.imdiskService == null)
+			{
+				Application.Current.Shutdown();
+				return;
+			}
 			// MaintenanceService is installed before the service connection is attempted. ImDisk
 			// must already have been checked by this point.
 			if(!MaintenanceService.IsInstalled)
@@ -584,6 +590,9 @@ namespace VeldeDor.Diskache.Manager
 			catch(Exception ex)
 			{
 				this.Telemetry.TrackException(ex);
+				foreach(var serviceControl in this.ServiceControls)
+					serviceControl.IsEnabled = true;
+				this.EnableFastDiskList();
 			}
 		}
 
@@ -605,6 +614,9 @@ namespace VeldeDor.Diskache.Manager
 			catch(Exception ex)
 			{
 				this.Telemetry.TrackException(ex);
+				foreach(var serviceControl in this.ServiceControls)
+					serviceControl.IsEnabled = true;
+				this.EnableFastDiskList();
 			}
 		}
 
@@ -627,6 +639,9 @@ namespace VeldeDor.Diskache.Manager
 			catch(Exception ex)
 			{
 				this.Telemetry.TrackException(ex);
+				foreach(var serviceControl in this.ServiceControls)
+					serviceControl.IsEnabled = true;
+				this.EnableFastDiskList();
 			}
 		}
 
