@@ -472,9 +472,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 			}
 			set
 			{
-				// TimeSpan.Milliseconds is only the milliseconds component, not the whole
-				// duration.
-				if (value.Milliseconds < 0 && -1 != value.Milliseconds)
+				if (value.TotalMilliseconds < 0 && -1 != value.TotalMilliseconds)
 					throw new ArgumentException ("ResponseTimeLimit");
 				lock (cacheEntries)
 					this.responseTimeLimit = value;
