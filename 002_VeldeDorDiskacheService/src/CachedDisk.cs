@@ -174,12 +174,19 @@ namespace VeldeDor.Diskache.Service {
                     };
 
                     // The debug file must already exist (FileMode.Open). It is held exclusively
-                    // and buffered in one cluster, and Stopped closes it.
+                    // and buffered in one cluster, and Stopped closes it. If it cannot be opened,
+                    // the provider is disposed, which closes the image and cache.
                     if(!string.IsNullOrEmpty(this.config.DebugFile))
-                        provider.DebugFile = new FileStream(
-                            this.config.DebugFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None,
-                            bufferSize: (int)provider.ClusterSize,
-                            options: FileOptions.RandomAccess | FileOptions.WriteThrough);
+                        try {
+                            provider.DebugFile = new FileStream(
+                                this.config.DebugFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None,
+                                bufferSize: (int)provider.ClusterSize,
+                                options: FileOptions.RandomAccess | FileOptions.WriteThrough);
+                        }
+                        catch {
+                            provider.Dispose();
+                            throw;
+                        }
                     provider.OnReadError += this.FastProviderOnError;
                     provider.OnWriteError += this.FastProviderOnError;
                     this.provider = provider;
