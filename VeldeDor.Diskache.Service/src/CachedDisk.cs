@@ -38,8 +38,7 @@ namespace VeldeDor.Diskache.Service {
             // The endpoint address is the base URI plus serviceName, so each disk's service name
             // has to be unique on the machine. Opening the host in the constructor makes the disk
             // reachable as soon as it is built.
-            this.pipeService = new ServiceHost(this,
-                new Uri("net.pipe://localhost/VeldeDor/DiskacheService/Disks/"));
+            this.pipeService = new ServiceHost(this, new Uri(DiskacheService.DisksEndpointUriString));
             pipeService.AddServiceEndpoint(typeof(ICachedDisk),
                 new NetNamedPipeBinding(), serviceName);
             pipeService.Open();

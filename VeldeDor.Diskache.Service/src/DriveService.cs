@@ -71,7 +71,7 @@ namespace VeldeDor.Diskache.Service {
 
         private void StartServiceEndpoint() {
             try {
-                this.pipeService = new ServiceHost(this, new Uri("net.pipe://localhost/VeldeDor/DiskacheService/"));
+                this.pipeService = new ServiceHost(this, new Uri(DiskacheService.BaseEndpointUriString));
                 this.pipeService.AddServiceEndpoint(typeof(IDriveService), new NetNamedPipeBinding(), "IDriveService");
                 this.pipeService.Open();
 

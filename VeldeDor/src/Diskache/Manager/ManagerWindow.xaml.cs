@@ -510,8 +510,7 @@ namespace VeldeDor.Diskache.Manager
 		{
 			var channel = new ChannelFactory<IDriveService>(
 				new NetNamedPipeBinding(),
-				new EndpointAddress(
-					"net.pipe://localhost/VeldeDor/DiskacheService/IDriveService"));
+				new EndpointAddress(DiskacheService.BaseEndpointUriString + "IDriveService"));
 			return channel.CreateChannel();
 		}
 
@@ -535,7 +534,7 @@ namespace VeldeDor.Diskache.Manager
 		{
 			// The drive ID is resolved relative to the Disks/ base. The trailing slash keeps the
 			// base path and appends the ID to it.
-			var address = new Uri(new Uri("net.pipe://localhost/VeldeDor/DiskacheService/Disks/"), driveID);
+			var address = new Uri(new Uri(DiskacheService.DisksEndpointUriString), driveID);
 			var channel = new ChannelFactory<ICachedDisk>(
 				new NetNamedPipeBinding(),
 				new EndpointAddress(address));
