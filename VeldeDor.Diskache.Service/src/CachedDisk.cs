@@ -247,15 +247,15 @@ namespace VeldeDor.Diskache.Service {
         /// back.
         /// </summary>
         static void Retry(Action action, int maxTime, int attemptPause = 0) {
-            Stopwatch stop = new Stopwatch();
-            stop.Start();
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Start();
             while(true) {
                 try {
                     action();
                     break;
                 }
                 catch(Exception) {
-                    if(stop.ElapsedMilliseconds >= maxTime) 
+                    if(stopwatch.ElapsedMilliseconds >= maxTime) 
                         throw;
                 }
                 Thread.Sleep(attemptPause);

@@ -225,17 +225,17 @@ namespace VeldeDor.Diskache.VirtualDisk
 			// Reads the entry stored one past the last cache cluster. WriteEntireCache stores
 			// -FastClusterCount there as an end marker. A zero there means a zero-filled or new
 			// file, which is rebuilt from scratch.
-			var firstEntry = this.ReadCacheEntry (this.fastFile, this.FastClusterCount);
-			if (firstEntry.SlowCluster == 0) {
+			var endMarker = this.ReadCacheEntry (this.fastFile, this.FastClusterCount);
+			if (endMarker.SlowCluster == 0) {
 				this.ReinitializeCache ();
 				return;
 			}
 
 			// When the marker does not match, the cache is still loaded so that duplicate entries
 			// get logged, and then the mismatch is thrown.
-			var error = firstEntry.SlowCluster != -this.FastClusterCount
+			var error = endMarker.SlowCluster != -this.FastClusterCount
 				? new InvalidOperationException (FormattableString.Invariant (
-					$"Corrupted cache header: found {this.FastClusterCount} cache blocks when {-firstEntry.SlowCluster} expected. Either use old cache file, or specify zero-filled file"))
+					$"Corrupted cache header: found {this.FastClusterCount} cache blocks when {-endMarker.SlowCluster} expected. Either use old cache file, or specify zero-filled file"))
 				: null;
 			if (error != null)
 				log.Error("Corrupted cached header. Will likely fail ahead.", error);
@@ -493,8 +493,8 @@ namespace VeldeDor.Diskache.VirtualDisk
 				return 0;
 			Interlocked.Exchange(ref this.lastQuery, DateTime.UtcNow.Ticks);
 			return this.MainThreadLock (this.cacheEntries, ()=> {
-				int buf_off = bufferOffset;
-				long file_off = fileOffset;
+				int requestBufferOffset = bufferOffset;
+				long requestFileOffset = fileOffset;
 				DebugWrite("Read request: {2:X} bytes into {0:X} byte buffer at {1:X} fo: {3:X}", buffer==null?-1:buffer.Length, bufferOffset, count, fileOffset);
 				int totalBytes = 0;
 				try {
@@ -527,7 +527,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 						fileOffset += amount;
 					}
 					this.TotalBytesRead += (uint)totalBytes;
-					DebugCheckRead (buffer, buf_off, totalBytes, file_off);
+					DebugCheckRead (buffer, requestBufferOffset, totalBytes, requestFileOffset);
 					this.FastClusterCountInvariant ();
 					return totalBytes;
 				} catch (Exception e) {
@@ -547,8 +547,8 @@ namespace VeldeDor.Diskache.VirtualDisk
 				return 0;
 			Interlocked.Exchange(ref this.lastQuery, DateTime.UtcNow.Ticks);
 			return this.MainThreadLock (this.cacheEntries, ()=> {
-				int buf_off = bufferOffset;
-				long file_off = fileOffset;
+				int requestBufferOffset = bufferOffset;
+				long requestFileOffset = fileOffset;
 				DebugWrite("Write request: {2:X} bytes from {0:X} byte buffer at {1:X} fo: {3:X}", buffer==null?-1:buffer.Length, bufferOffset, count, fileOffset);
 				int totalBytes = 0;
 				try {
@@ -572,7 +572,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 						fileOffset += amount;
 					}
 					this.TotalBytesWritten += (uint)totalBytes;
-					this.DebugCheckWrite (buffer, buf_off, totalBytes, file_off);
+					this.DebugCheckWrite (buffer, requestBufferOffset, totalBytes, requestFileOffset);
 					this.FastClusterCountInvariant ();
 					return totalBytes;
 				} catch (Exception e) {
@@ -1121,12 +1121,12 @@ namespace VeldeDor.Diskache.VirtualDisk
 		}
 
 		private void SetFailedState(Exception cause = null) {
-			var oldFile = this.fastFile;
+			var oldFast = this.fastFile;
 			var oldSlow = this.slowFile;
 			(this.fastFile, this.slowFile) = default((Stream,Stream));
 			this.stopped = true;
 			if (this.ownsFiles) {
-				oldFile.Close ();
+				oldFast.Close ();
 				oldSlow.Close ();
 			}
 			this.TerminateWriteBackThread ();
@@ -1162,9 +1162,9 @@ namespace VeldeDor.Diskache.VirtualDisk
 			foreach (var entry in this.cacheEntries.Values.OrderBy(e=>e.CacheCluster))
 				WriteCacheEntry (output, entry);
 
-			var nextEntry = new CacheEntry (this.FastClusterCount);
-			nextEntry.SlowCluster = -this.FastClusterCount; // mark it as last
-			this.WriteCacheEntry (output, nextEntry);
+			var endMarker = new CacheEntry (this.FastClusterCount);
+			endMarker.SlowCluster = -this.FastClusterCount; // mark it as last
+			this.WriteCacheEntry (output, endMarker);
 
 			output.Flush ();
 			output.Position = 0;

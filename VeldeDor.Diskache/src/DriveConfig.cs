@@ -267,9 +267,9 @@ namespace VeldeDor.Diskache {
 				try {
 					// The file name without its extension becomes the drive letters. For example,
 					// "E.fd" gives DeviceName "fd_E" and MountTarget "E:".
-					string driveInfo = Path.GetFileNameWithoutExtension(driveDefinitionFile);
-					using (var configFileStream = new StreamReader(driveDefinitionFile))
-						return DriveConfig.Read(configFileStream, driveInfo);
+					string driveLetters = Path.GetFileNameWithoutExtension(driveDefinitionFile);
+					using (var configFileReader = new StreamReader(driveDefinitionFile))
+						return DriveConfig.Read(configFileReader, driveLetters);
 				} catch (FormatException e) {
 					log.Error("Malformed drive definition file: " + Path.GetFileName(driveDefinitionFile), e);
 					return null;

@@ -76,15 +76,15 @@ namespace VeldeDor.Diskache {
         /// </summary>
         static Stream OpenSubstream(string path)
         {
-            var slashPos = path.IndexOf(':');
-            if (slashPos < 0)
+            var colonPos = path.IndexOf(':');
+            if (colonPos < 0)
                 throw new NotSupportedException("Path has invalid format: ':' is missing after 'sub:'");
-            if (slashPos == path.Length - 1)
+            if (colonPos == path.Length - 1)
                 throw new NotSupportedException("Path has invalid format: inner stream path is missing after rounding");
-            var rounding = checked((long) BytesToStringConverter.ParseSize(path.Substring(0, slashPos)));
+            var rounding = checked((long) BytesToStringConverter.ParseSize(path.Substring(0, colonPos)));
             if (rounding == 0)
                 throw new NotSupportedException("Path has invalid format: zero rounding does not make sense");
-            var inner = StreamFactory.OpenStream(path.Substring(slashPos + 1));
+            var inner = StreamFactory.OpenStream(path.Substring(colonPos + 1));
             try {
                 // Integer division truncates, so the trailing partial unit is never exposed.
                 var length = checked(inner.Length / rounding * rounding);
@@ -96,19 +96,19 @@ namespace VeldeDor.Diskache {
 
         static Stream OpenAligned(string path)
         {
-            var slashPos = path.IndexOf(':');
-            if (slashPos < 0)
+            var colonPos = path.IndexOf(':');
+            if (colonPos < 0)
                 throw new NotSupportedException("Path has invalid format: ':' is missing after 'align:'");
-            if (slashPos == path.Length - 1)
+            if (colonPos == path.Length - 1)
                 throw new NotSupportedException("Path has invalid format: inner stream path is missing after alignment");
             // checked, because the alignment must fit in an int.
-            var rounding = checked((int)BytesToStringConverter.ParseSize(path.Substring(0, slashPos)));
-            if (rounding == 0)
+            var alignment = checked((int)BytesToStringConverter.ParseSize(path.Substring(0, colonPos)));
+            if (alignment == 0)
                 throw new NotSupportedException("Path has invalid format: zero alignment does not make sense");
 
-            var inner = StreamFactory.OpenStream(path.Substring(slashPos + 1));
+            var inner = StreamFactory.OpenStream(path.Substring(colonPos + 1));
             try {
-                return new AlignedStream(inner, rounding);
+                return new AlignedStream(inner, alignment);
             } catch {
                 inner.Close(); throw;
             }

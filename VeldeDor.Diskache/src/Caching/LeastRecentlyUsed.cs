@@ -44,14 +44,14 @@ namespace VeldeDor.Diskache.Caching
             // count.
             this.VerifyIoBounds(start, count);
 
-            int n_r = int.MaxValue;
+            int bytesRead = int.MaxValue;
            
-            Contract.Assert(n_r >= 0, "read returned negative byte count");
+            Contract.Assert(bytesRead >= 0, "read returned negative byte count");
             // A read of zero bytes is allowed only when zero were requested, and vice versa.
-            Contract.Assert((n_r == 0) == (count == 0),
+            Contract.Assert((bytesRead == 0) == (count == 0),
                 "read did not read any data, but was requested to");
-            Contract.Assert(n_r <= count, "read returned more data than requested");
-            return n_r;
+            Contract.Assert(bytesRead <= count, "read returned more data than requested");
+            return bytesRead;
         }
 
         void VerifyIoBounds(int start, int count)
@@ -71,13 +71,13 @@ namespace VeldeDor.Diskache.Caching
             VerifyIoBounds(start, count);
 
 
-            int n_w = int.MaxValue;
+            int bytesWritten = int.MaxValue;
 
-            Contract.Assert(n_w >= 0, "write returned negative byte count");
-            Contract.Assert((n_w == 0) == (count == 0),
+            Contract.Assert(bytesWritten >= 0, "write returned negative byte count");
+            Contract.Assert((bytesWritten == 0) == (count == 0),
                 "write did not write any data, but was requested to");
-            Contract.Assert(n_w <= count, "write written more data than requested");
-            // Returns the requested count, which the asserts above require to be at least n_w.
+            Contract.Assert(bytesWritten <= count, "write written more data than requested");
+            // Returns the requested count, which the asserts above require to be at least bytesWritten.
             return count;
         }
     }

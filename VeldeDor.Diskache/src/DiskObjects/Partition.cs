@@ -46,8 +46,8 @@ namespace VeldeDor.Diskache.DiskObjects {
         /// DiskIndex and Index are unboxed without a null check, and they must be UInt32 in the WMI
         /// data. BlockSize and Size may be missing and become null.
         /// </summary>
-        public static Partition From(ManagementObject winVolume) {
-            var props = winVolume.Properties;
+        public static Partition From(ManagementObject winPartition) {
+            var props = winPartition.Properties;
             return new Partition {
                 BlockSize = props.Nullable<UInt64>("BlockSize"),
                 Caption = props.Get<string>("Caption"),

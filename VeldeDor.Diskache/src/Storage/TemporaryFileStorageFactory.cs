@@ -19,7 +19,7 @@ namespace VeldeDor.Diskache.Storage {
 		/// </summary>
 		private FileStream OpenFile() => new FileStream(this.FileName, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
 		public virtual Stream Create() => OpenFile();
-		protected virtual void Dispose(bool disposable) => File.Delete(this.FileName);
+		protected virtual void Dispose(bool disposing) => File.Delete(this.FileName);
 		public void Dispose() {
 			this.Dispose(true);
 			System.GC.SuppressFinalize(this);
