@@ -117,11 +117,11 @@ namespace VeldeDor.Diskache.Service {
         public double ReadMissRate {
             // The default NaN is what callers see while stopped. While running, zero requests give
             // 0/0, which is also NaN, or infinity if there are misses.
-            get { return OnProvider(() => provider.ReadMissCount * 100.0 / (double)provider.ReadRequestCount, double.NaN); }
+            get { return OnProvider(() => provider.ReadMissCount * 100.0 / provider.ReadRequestCount, double.NaN); }
         }
 
         public double WriteMissRate {
-            get { return OnProvider(() => provider.WriteMissCount * 100.0 / (double)provider.WriteRequestCount, double.NaN); }
+            get { return OnProvider(() => provider.WriteMissCount * 100.0 / provider.WriteRequestCount, double.NaN); }
         }
 
         /// <summary>
@@ -160,10 +160,8 @@ namespace VeldeDor.Diskache.Service {
                         if(new DirectoryInfo(this.config.MountTarget).EnumerateFileSystemInfos().Any())
                             throw new ArgumentException("Mount target is not empty");
 
-                    string imageFile = this.config.ImageFile;
-                    string cacheFile = this.config.CacheFile;
                     var provider = new CachedDiskDevioProvider(
-                        imageFile, cacheFile,
+                        this.config.ImageFile, this.config.CacheFile,
                         this.config.RebuildCache,
                         clusterSize: this.config.ClusterSize) {
                         DirectAccessCap = this.config.DirectAccessCap,
@@ -179,7 +177,7 @@ namespace VeldeDor.Diskache.Service {
                         try {
                             provider.DebugFile = new FileStream(
                                 this.config.DebugFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None,
-                                bufferSize: (int)provider.ClusterSize,
+                                bufferSize: provider.ClusterSize,
                                 options: FileOptions.RandomAccess | FileOptions.WriteThrough);
                         }
                         catch {

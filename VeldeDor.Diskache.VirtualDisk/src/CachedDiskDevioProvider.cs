@@ -590,22 +590,18 @@ namespace VeldeDor.Diskache.VirtualDisk
 			if (count < 0)
 				throw new ArgumentOutOfRangeException("count", "amount to read must not be negative");
 			if (count == 0) return 0;
-			try {
-				Interlocked.Exchange(ref this.lastQuery, DateTime.UtcNow.Ticks);
-				this.ReadRequestCount++;
+			Interlocked.Exchange(ref this.lastQuery, DateTime.UtcNow.Ticks);
+			this.ReadRequestCount++;
 
-				int offsetInCluster;
-				var cluster = this.ClusterOf(fileoffset, out offsetInCluster);
-				// An access never crosses a cluster boundary. For example, with 512 KiB clusters,
-				// offset 0x7FF00 and count 0x200 gives 0x100 bytes.
-				count = Math.Min(count, this.clusterSize - offsetInCluster);
-				if(cacheEntries.ContainsKey(cluster))
-					return ReadCache(buffer, bufferoffset, count, cluster, offsetInCluster, isDirect);
-				else
-					return ReadSlow(buffer, bufferoffset, count, cluster, offsetInCluster, isDirect);
-			} catch (Exception) {
-				throw;
-			}
+			int offsetInCluster;
+			var cluster = this.ClusterOf(fileoffset, out offsetInCluster);
+			// An access never crosses a cluster boundary. For example, with 512 KiB clusters,
+			// offset 0x7FF00 and count 0x200 gives 0x100 bytes.
+			count = Math.Min(count, this.clusterSize - offsetInCluster);
+			if(cacheEntries.ContainsKey(cluster))
+				return ReadCache(buffer, bufferoffset, count, cluster, offsetInCluster, isDirect);
+			else
+				return ReadSlow(buffer, bufferoffset, count, cluster, offsetInCluster, isDirect);
 		}
 
 		private int ReadCache(byte[] buffer, int bufferoffset, int count, long cluster, int inCluster, bool isDirect)
@@ -947,11 +943,11 @@ namespace VeldeDor.Diskache.VirtualDisk
 			for (int i = 0; i < comTriesBeforeException; ++i) {
 				try {
 					stream.Position =
-						cluster * unchecked (clusterBuffer.Length);
+						cluster * clusterBuffer.Length;
 					stream.Write (
 						clusterBuffer,
 						0,
-						unchecked (clusterBuffer.Length));
+						clusterBuffer.Length);
 					return;
 				} catch (COMException) {
 				}
@@ -963,11 +959,11 @@ namespace VeldeDor.Diskache.VirtualDisk
 			}
 
 			stream.Position =
-				cluster * unchecked (clusterBuffer.Length);
+				cluster * clusterBuffer.Length;
 			stream.Write (
 				clusterBuffer,
 				0,
-				unchecked (clusterBuffer.Length));
+				clusterBuffer.Length);
 		}
 
 		/// <summary>
@@ -982,8 +978,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 		{
 			// Header entries are addressed by cache cluster number times 64 bytes from the start
 			// of the fast file.
-			var position = checked(cluster * cacheEntryBytes);
-			source.Position = position;
+			source.Position = checked(cluster * cacheEntryBytes);
 
 			var entryBuffer = new byte[cacheEntryBytes];
 			if (this.fastFile.Read (entryBuffer, 0, cacheEntryBytes) != cacheEntryBytes)
@@ -1009,8 +1004,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 
 		private void WriteCacheEntry(Stream stream, CacheEntry entry)
 		{
-			var position = checked(entry.CacheCluster * cacheEntryBytes);
-			stream.Position = position;
+			stream.Position = checked(entry.CacheCluster * cacheEntryBytes);
 			var entryBytes =
 				BitConverter.GetBytes (entry.IsDirty)
 				.Concat (BitConverter.GetBytes (entry.SlowCluster))
@@ -1035,9 +1029,8 @@ namespace VeldeDor.Diskache.VirtualDisk
 		}
 		public override long Length {
 			get {
-				var x = (this.slowFile.Length / this.SectorSize) *
+				return (this.slowFile.Length / this.SectorSize) *
 				this.SectorSize;
-				return x;
 			}
 		}
 
@@ -1212,8 +1205,7 @@ namespace VeldeDor.Diskache.VirtualDisk
 			lock(this.cacheEntries)
 				if (this.logWriterThread == null)
 					this.StartLogWriter ();
-			var entry = string.Format (format, args);
-			this.logQueue.Enqueue (entry);
+			this.logQueue.Enqueue (string.Format (format, args));
 		}
 
 		private void StartLogWriter() {

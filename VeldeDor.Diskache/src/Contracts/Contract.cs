@@ -1,5 +1,3 @@
-using TaskEx = System.Threading.Tasks.Task;
-
 namespace VeldeDor.Diskache.Contracts
 {
     /// <summary>

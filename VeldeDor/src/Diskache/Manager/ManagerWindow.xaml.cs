@@ -447,9 +447,7 @@ namespace VeldeDor.Diskache.Manager
 			{
 				this.DisableFastDiskList();
 
-				var disksList = this.fastDiskList;
-				var drives = await GetFastDisks();
-				disksList.ItemsSource = drives;
+				this.fastDiskList.ItemsSource = await GetFastDisks();
 
 				this.EnableFastDiskList();
 			}
@@ -541,7 +539,7 @@ namespace VeldeDor.Diskache.Manager
 			var result = channel.CreateChannel();
 			// Reading IsRunning forces a round trip, so an unreachable drive endpoint fails here
 			// rather than later.
-			bool test = result.IsRunning;
+			_ = result.IsRunning;
 			return result;
 		}
 

@@ -20,11 +20,10 @@ namespace VeldeDor.Diskache.Manager
 
             using var searcher = new ManagementObjectSearcher(scope, selectQuery);
 
-            var result = searcher.Get()
+            return searcher.Get()
                 .OfType<ManagementObject>()
                 .ChooseSucceeded(Volume.From)
                 .ToArray();
-            return result;
         });
 
         public static Task<Partition[]> GetPartitions() => Task.Factory.StartNew(() =>
@@ -38,7 +37,7 @@ namespace VeldeDor.Diskache.Manager
 
             using var searcher = new ManagementObjectSearcher(scope, selectQuery);
 
-            var result = searcher.Get()
+            return searcher.Get()
                 .OfType<ManagementObject>().Select(o =>
                 {
                     // Walks every property and discards it; each object passes through unchanged.
@@ -48,7 +47,6 @@ namespace VeldeDor.Diskache.Manager
                 })
                 .ChooseSucceeded(Partition.From)
                 .ToArray();
-            return result;
         });
 
         public static Task<LogicalDisk[]> GetLogicalDisks() => Task.Factory.StartNew(() =>
@@ -61,11 +59,10 @@ namespace VeldeDor.Diskache.Manager
 
             using var searcher = new ManagementObjectSearcher(scope, selectQuery);
 
-            var result = searcher.Get()
+            return searcher.Get()
                 .OfType<ManagementObject>()
                 .ChooseSucceeded(LogicalDisk.From)
                 .ToArray();
-            return result;
         });
     }
 
