@@ -77,7 +77,8 @@ namespace VeldeDor.Diskache.Caching
             Contract.Assert((bytesWritten == 0) == (count == 0),
                 "write did not write any data, but was requested to");
             Contract.Assert(bytesWritten <= count, "write written more data than requested");
-            // Returns the requested count, which the asserts above require to be at least bytesWritten.
+            // Returns the requested count, which the asserts above require to be at least
+            // bytesWritten.
             return count;
         }
     }
